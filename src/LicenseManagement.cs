@@ -546,7 +546,7 @@ namespace Configuration.Infrastructure.LicenseManagement
             }
             string DeactivatedProcessString = string.Join(",", ProtocolCsvColumns.Select(column => (CoreDataDict[column]?.ToString() ?? string.Empty)));
 
-            return EncryptString(DeactivatedProcessString, UserCodeInFile_Orig);
+            return EncryptString(DeactivatedProcessString, UserCodeInLicense);
         }
 
 
