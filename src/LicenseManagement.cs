@@ -22,7 +22,6 @@ namespace Configuration.Infrastructure.LicenseManagement
     {
         private static readonly Random random = new Random();
 
-        // Private static fields
         private static Dictionary<string, string> secretBookSets = new Dictionary<string, string>
         {
             {"山", "BOOK_KEY_PLACEHOLDER_01"}, {"亂", "BOOK_KEY_PLACEHOLDER_02"}, {"問", "BOOK_KEY_PLACEHOLDER_03"},
@@ -37,7 +36,6 @@ namespace Configuration.Infrastructure.LicenseManagement
         
         public bool FileWithContent_License = false;
         public bool FileWithContent_UserCode = false;
-        // Helper method for random string generation
         private static string GenerateRandomString(int strLength)
         {
             return new string(Enumerable.Repeat("0123456789", strLength).Select(s => s[random.Next(s.Length)]).ToArray());
@@ -48,13 +46,11 @@ namespace Configuration.Infrastructure.LicenseManagement
         public string UserCodeInFile_Encrpt = "UserCode File Missing or Empty";
 
 
-        // Constructor
         public LicenseInfoModel(Dictionary<string, string> dataDict = null)
         {
             CoreDataDict = dataDict ?? new Dictionary<string, string>();
         }
 
-        // ToString method
         public override string ToString()
         {
             return string.Join(", ", CoreDataDict.Select(kvp => kvp.Key + ": " + kvp.Value));
@@ -62,7 +58,6 @@ namespace Configuration.Infrastructure.LicenseManagement
 
 
 
-        // Private static methods
         private static string XorEncryptDecrypt(string input, string key)
         {
             return new string(input.Select((c, i) => (char)(c ^ key[i % key.Length])).ToArray());
@@ -194,7 +189,6 @@ namespace Configuration.Infrastructure.LicenseManagement
 
 
 
-        // Public static methods
         public static void ClearFolder_License_UserCode()
         {
             if (Directory.Exists(LicenseFolderPath)) Directory.Delete(LicenseFolderPath, true);
