@@ -265,10 +265,10 @@ namespace Configuration.Infrastructure.LicenseManagement
             }
         }
         private string CodeInLicenseFile => File.Exists(LicenseFilePath) ? File.ReadAllText(LicenseFilePath) : "{}";
-        private string CsvStringFromJObject(string[] csvColumns) => string.Join(",", csvColumns.Select(column => (CoreDataDict[column]?.ToString() ?? string.Empty)));
+        private string CsvStringFromCoreDict(string[] csvColumns) => string.Join(",", csvColumns.Select(column => (CoreDataDict[column]?.ToString() ?? string.Empty)));
 
-        public string ExportProtocolCsv => EncryptString(CsvStringFromJObject(ProtocolCsvColumns), EncryptModeSwitch);
-        private string ExportLicenseCsv => EncryptString(CsvStringFromJObject(LicenseCsvColumns), EncryptModeSwitch);
+        public string ExportProtocolCsv => EncryptString(CsvStringFromCoreDict(ProtocolCsvColumns), EncryptModeSwitch);
+        private string ExportLicenseCsv => EncryptString(CsvStringFromCoreDict(LicenseCsvColumns), EncryptModeSwitch);
 
         
 
@@ -297,7 +297,7 @@ namespace Configuration.Infrastructure.LicenseManagement
         }
 
 
-        private static LicenseInfoModel ParseCsvStringToJObject(string csvString, string[] csvColumns)
+        private static LicenseInfoModel ParseCsvStringToCoreDict(string csvString, string[] csvColumns)
         {
             var dict = csvColumns.Zip(csvString.Split(','), (key, value) => new KeyValuePair<string, string>(key, value)).ToDictionary(x => x.Key, x => x.Value);
 
@@ -309,11 +309,11 @@ namespace Configuration.Infrastructure.LicenseManagement
 
         public static LicenseInfoModel ImportProtocolStringToCoreDict(string ServerActivateCsvEncryptString)
         {
-            return ParseCsvStringToJObject(ServerActivateCsvEncryptString, ProtocolCsvColumns);
+            return ParseCsvStringToCoreDict(ServerActivateCsvEncryptString, ProtocolCsvColumns);
         }
         public static LicenseInfoModel ImportCoreDictFromLicenseString(string ServerActivateCsvEncryptString)
         {
-            return ParseCsvStringToJObject(ServerActivateCsvEncryptString, LicenseCsvColumns);
+            return ParseCsvStringToCoreDict(ServerActivateCsvEncryptString, LicenseCsvColumns);
         }
 
         public LicenseInfoModel LoadLicenseFile()
